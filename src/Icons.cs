@@ -111,7 +111,7 @@ namespace NiimbotBt
                         float lo = s * 0.24f, hi = s * 0.76f;
                         // The coordinates are truncated to int for the rounded-rectangle helper,
                         // so at small sizes the body may sit up to a pixel off the float pins.
-                        using (GraphicsPath cp = FreeLabelRenderer.RoundRect((int)(x + lo), (int)(y + lo),
+                        using (GraphicsPath cp = LabelRenderer.RoundRect((int)(x + lo), (int)(y + lo),
                             (int)(hi - lo), (int)(hi - lo), (int)(s * 0.06f)))
                             g.FillPath(Brushes.Black, cp);
                         // A small white dot in the top-left corner of the body marks pin one.
@@ -135,7 +135,7 @@ namespace NiimbotBt
                         // The plug housing is a rounded rectangle in the upper middle. The two
                         // thin rectangles above it are the contacts, and the small one below is
                         // the neck.
-                        using (GraphicsPath kp = FreeLabelRenderer.RoundRect((int)(x + s * 0.30f), (int)(y + s * 0.22f),
+                        using (GraphicsPath kp = LabelRenderer.RoundRect((int)(x + s * 0.30f), (int)(y + s * 0.22f),
                             (int)(s * 0.40f), (int)(s * 0.34f), (int)(s * 0.07f)))
                             g.FillPath(Brushes.Black, kp);
                         g.FillRectangle(Brushes.Black, x + s * 0.37f, y + s * 0.04f, s * 0.07f, s * 0.20f);

@@ -300,7 +300,7 @@ namespace NiimbotBt
             return s;
         }
 
-        static GraphicsPath RoundRect(int x, int y, int w, int h, int r)
+        internal static GraphicsPath RoundRect(int x, int y, int w, int h, int r)
         {
             GraphicsPath path = new GraphicsPath();
             // Each corner arc fills a square of twice the radius. The four arcs go clockwise from

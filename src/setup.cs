@@ -42,9 +42,9 @@ namespace NiimbotBt {
 	  /// Path of the running executable: the copy source in Install and the target of the elevated
 	  /// relaunch.
 	  /// </summary>
-	  static string Self { get { return Process.GetCurrentProcess ().MainModule.FileName; } }
+	  static string Self { get { return System.Reflection.Assembly.GetEntryAssembly ().Location; } }
 
-	  static string T (string de, string en) { return De ? de : en; }
+	  internal static string T (string de, string en) { return De ? de : en; }
 
 	  /// <summary>
 	  /// Runs schtasks.exe without a window and returns null on exit code 0, otherwise the trimmed
