@@ -128,7 +128,7 @@ namespace NiimbotBt
             string meta = Join(" | ", d.Hostname, d.Seriennummer);
             // These lines sit beside the QR code, so their width ends 8 px before it. With a 100
             // px code that is 279 − 12 − 8 = 259 px.
-            Text(g, "SN: " + meta, FontStyle.Regular, 21, left, Y(15.5), qrX - left - 8, minSize: 15);
+            Text(g, meta == "" ? "" : "SN: " + meta, FontStyle.Regular, 21, left, Y(15.5), qrX - left - 8, minSize: 15);
             if (d.Datum != "") Text(g, "Datum: " + d.Datum, FontStyle.Regular, 21, left, Y(18.5), qrX - left - 8);
             PhoneIcon(g, left, Y(21.6), 36);
             // X(8.5) = 60. This leaves 12 px between the 36 px phone badge starting at x = 12 and
@@ -239,6 +239,8 @@ namespace NiimbotBt
             float ascent = size * family.GetCellAscent(style) / family.GetEmHeight(style);
             g.DrawString(text, font, brush ?? Brushes.Black, x, baseline - ascent, fmt);
             font.Dispose();
+            fmt.Dispose();
+            family.Dispose();
         }
 
         /// <summary>
@@ -292,9 +294,9 @@ namespace NiimbotBt
         public static string CleanSerial(string s)
         {
             s = (s ?? "").Trim();
-            // Anything shorter than three characters, or starting with one of the listed
-            // placeholder patterns, counts as having no serial.
-            if (s.Length < 3 || Regex.IsMatch(s, @"^(To be filled|Default string|System Serial|None|0+|N/A|Not Specified|O\.E\.M)",
+            // Anything shorter than three characters, made of zeros only, or starting with one of
+            // the other listed placeholder patterns, counts as having no serial.
+            if (s.Length < 3 || Regex.IsMatch(s, @"^(To be filled|Default string|System Serial|None|0+$|N/A|Not Specified|O\.E\.M)",
                                               RegexOptions.IgnoreCase))
                 return "";
             return s;

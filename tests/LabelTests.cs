@@ -60,6 +60,7 @@ namespace NiimbotBt.Tests
             Assert.Equal("", LabelRenderer.CleanSerial("0000000"));
             Assert.Equal("", LabelRenderer.CleanSerial("System Serial Number"));
             Assert.Equal("5CG1234XYZ", LabelRenderer.CleanSerial(" 5CG1234XYZ "));
+            Assert.Equal("0A1B2C3", LabelRenderer.CleanSerial("0A1B2C3"));
         }
 
         [Fact]
