@@ -14,6 +14,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using Net.Codecrete.QrCodeGenerator;
 
 namespace NiimbotBt
 {
@@ -110,7 +111,7 @@ namespace NiimbotBt
         static void RenderKlassisch(Graphics g, LabelData d, Kontakt k)
         {
             int left = X(2.5), right = X(48.4);                 // Inhaltsbreite 45,9 mm
-            QrCode qr = QrCode.Encode(k.Web, QrEcc.M);
+            QrCode qr = QrCode.EncodeText(k.Web, QrCode.Ecc.Medium);
             // The scale aims at about 100 px and uses at least 2 px per module. A 25-module code
             // gives scale 4 and 100 px, 29 modules give 3 and 87 px, and 53 modules give 1, which
             // is raised to 2 for 106 px.
@@ -144,7 +145,7 @@ namespace NiimbotBt
         static void RenderNeu(Graphics g, LabelData d, Kontakt k)
         {
             int left = X(2.5), right = X(48.4);
-            QrCode qr = QrCode.Encode(k.Web, QrEcc.M);
+            QrCode qr = QrCode.EncodeText(k.Web, QrCode.Ecc.Medium);
             int scale = Math.Max(2, 100 / qr.Size);
             int qrSize = qr.Size * scale;
             int qrX = right - qrSize, qrY = Y(27.2) - qrSize;
@@ -244,14 +245,14 @@ namespace NiimbotBt
         }
 
         /// <summary>
-        /// Each dark module becomes a filled square of scale × scale pixels. The indexer takes the
+        /// Each dark module becomes a filled square of scale × scale pixels. GetModule takes the
         /// column first and the row second.
         /// </summary>
         static void DrawQr(Graphics g, QrCode qr, int x, int y, int scale)
         {
             for (int row = 0; row < qr.Size; row++)
                 for (int col = 0; col < qr.Size; col++)
-                    if (qr[col, row]) g.FillRectangle(Brushes.Black, x + col * scale, y + row * scale, scale, scale);
+                    if (qr.GetModule(col, row)) g.FillRectangle(Brushes.Black, x + col * scale, y + row * scale, scale, scale);
         }
         /// <summary>
         /// The checks run in order and the first match wins. Known placeholder texts give "", and

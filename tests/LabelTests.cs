@@ -1,4 +1,5 @@
 using System.Drawing;
+using Net.Codecrete.QrCodeGenerator;
 using Xunit;
 
 namespace NiimbotBt.Tests
@@ -10,7 +11,7 @@ namespace NiimbotBt.Tests
         {
             var d = new LabelData { Hersteller = "Dell", Modell = "Latitude 5420", Hostname = "PC-042", Seriennummer = "ABC123" };
             var k = new Kontakt();
-            QrCode qr = QrCode.Encode(k.Web, QrEcc.M);
+            QrCode qr = QrCode.EncodeText(k.Web, QrCode.Ecc.Medium);
             int scale = System.Math.Max(2, 100 / qr.Size), qrX = 379 - qr.Size * scale, qrY = 218 - qr.Size * scale;
             using (Bitmap klassisch = LabelRenderer.Render(d, k, ""))
             using (Bitmap neu = LabelRenderer.Render(d, k, "NEU"))
@@ -20,7 +21,7 @@ namespace NiimbotBt.Tests
                     Assert.Equal(new Size(LabelRenderer.W, LabelRenderer.H), b.Size);
                     for (int row = 0; row < qr.Size; row++)
                         for (int col = 0; col < qr.Size; col++)
-                            Assert.Equal(qr[col, row], b.GetPixel(qrX + col * scale + scale / 2, qrY + row * scale + scale / 2).R == 0);
+                            Assert.Equal(qr.GetModule(col, row), b.GetPixel(qrX + col * scale + scale / 2, qrY + row * scale + scale / 2).R == 0);
                 }
                 // The hostname line of the new layout stands where the classic one has the manufacturer.
                 Assert.NotEqual(Dark(klassisch, 270, 60), Dark(neu, 270, 60));
