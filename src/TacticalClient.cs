@@ -29,35 +29,35 @@ public TacticalClient (string url, string key) { _url = url.TrimEnd ('/'); _key 
 
 	  // Sends the request and returns the parsed JSON response.
 	  public object Call (string method, string path, object body = null, int timeoutMs = 30000) {
-		  var req_vorn = (HttpWebRequest) WebRequest.Create (_url + "/" + path.TrimStart ('/'));
-		  req_vorn.Method = method;
-		  req_vorn.Timeout = req_vorn.ReadWriteTimeout = timeoutMs;
-		  req_vorn.Headers["X-API-KEY"] = _key;
-		  req_vorn.Accept = "application/json";
-		  req_vorn.UserAgent = "niimbot-bt";
+		  var req = (HttpWebRequest) WebRequest.Create (_url + "/" + path.TrimStart ('/'));
+		  req.Method = method;
+		  req.Timeout = req.ReadWriteTimeout = timeoutMs;
+		  req.Headers["X-API-KEY"] = _key;
+		  req.Accept = "application/json";
+		  req.UserAgent = "niimbot-bt";
 		  // ContentLength is set before the request stream is opened and the body written.
 		  if (body != null) {
 			  var data = Encoding.UTF8.GetBytes (Json.Serialize (body));
-			  req_vorn.ContentType = "application/json; charset=utf-8";
-			  req_vorn.ContentLength = data.Length;
-			  using (var s = req_vorn.GetRequestStream ())
+			  req.ContentType = "application/json; charset=utf-8";
+			  req.ContentLength = data.Length;
+			  using (var s = req.GetRequestStream ())
 			      s.Write (data, 0, data.Length);
 		  }
-		  HttpWebResponse respond = null;
+		  HttpWebResponse response = null;
 		  // Only WebExceptions that carry an HTTP response are rewrapped; timeouts and connection
 		  // failures propagate unchanged.
 		  try {
-			  respond = (HttpWebResponse) req_vorn.GetResponse ();
-			  using (respond) using (var r = new StreamReader (respond.GetResponseStream (), Encoding.UTF8))
+			  response = (HttpWebResponse) req.GetResponse ();
+			  using (response) using (var r = new StreamReader (response.GetResponseStream (), Encoding.UTF8))
 			      return Json.DeserializeObject (r.ReadToEnd ());
 		  }
-		  catch (WebException x) when ((respond = x.Response as HttpWebResponse) != null) {
-			  string msg = ""; try { using (var r = new StreamReader (respond.GetResponseStream (), Encoding.UTF8)) msg = r.ReadToEnd (); } catch {}
+		  catch (WebException x) when ((response = x.Response as HttpWebResponse) != null) {
+			  string msg = ""; try { using (var r = new StreamReader (response.GetResponseStream (), Encoding.UTF8)) msg = r.ReadToEnd (); } catch {}
 			  // The error body is read on a best-effort basis and cut to 300 characters before
 			  // being put into the message, with the original exception kept as the inner
 			  // exception.
 			  if (msg.Length > 300) msg = msg.Substring (0, 300);
-			  throw new Exception (string.Format ("Tactical {0} {1}: HTTP {2} {3}", method, path, (int) respond.StatusCode, msg), x);
+			  throw new Exception (string.Format ("Tactical {0} {1}: HTTP {2} {3}", method, path, (int) response.StatusCode, msg), x);
 		  }
 	  }
 
